@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 
-using ZALVATIA.Data.Shared.Extensions;
-
 using System.Data.SQLite;
 using System.Data.SqlClient;
 using System.Data.OleDb;

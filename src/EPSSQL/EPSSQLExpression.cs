@@ -236,7 +236,7 @@ namespace ZALVATIA.Data.EPSSQL
                     }
                     break;
                 case "DBNull":
-                    sql = string.Format("({0} {1} IS NULL)", Operator, (_Statement.Equals(eSQLStatement.EQ) ? "" : "NOT"));
+                    sql = string.Format("({0} IS {1}NULL)", Operator, (_Statement.Equals(eSQLStatement.EQ) ? "" : "NOT "));
                     break;
             }
             return sql;
@@ -331,7 +331,7 @@ namespace ZALVATIA.Data.EPSSQL
                     }
                     break;
                 case "DBNull":
-                    sql = string.Format("({0} {1} IS NULL)", _PropertyName, (_Statement.Equals(eSQLStatement.EQ) ? "" : "NOT"));
+                    sql = string.Format("({0} IS {1}NULL)", _PropertyName, (_Statement.Equals(eSQLStatement.EQ) ? "" : "NOT "));
                     break;
             }
             return sql;

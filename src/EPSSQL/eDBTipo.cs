@@ -9,6 +9,7 @@ namespace ZALVATIA.Data.EPSSQL
         SQL_SERVER2012 = 1,
         MS_ACCESS = 2,
         MYSQL = 3,
-        SQLITE=4
+        SQLITE=4,
+        SQL_SERVER_CE = 5
     }
 }
