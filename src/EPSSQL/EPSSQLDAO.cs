@@ -67,11 +67,11 @@ namespace ZALVATIA.Data.EPSSQL
         }
         public EPSSQLQuery getQuery()
         {
-            return new EPSSQLQuery(null, this.getAdapter(),this._DBTipo);
+            return new EPSSQLQuery(null, this.getAdapter(),this._DBTipo, this._WebMode);
         }
         public EPSSQLQuery getQuery(Type DomainEntityType)
         {
-            return new EPSSQLQuery(DomainEntityType, this.getAdapter(), this._DBTipo);
+            return new EPSSQLQuery(DomainEntityType, this.getAdapter(), this._DBTipo, this._WebMode);
         }
         #region "  Carica  "
         public EPSSQLCollection carica(Type EPSSQLCollectionEntityType, int? PageNumber, int? PageSize)

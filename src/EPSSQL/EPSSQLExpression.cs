@@ -92,7 +92,8 @@ namespace ZALVATIA.Data.EPSSQL
         {
             EPSSQLExpression Expression = null;
 
-            for (int i = 0; i < Enum.GetValues(typeof(eSQLStatement)).Length; i++)
+            // Gli operatori di due caratteri prima di =, < e >
+            foreach (int i in new[] { 1, 2, 4, 0, 3, 5, 6 })
             {
                 string op;
                 switch (i)
@@ -124,13 +125,13 @@ namespace ZALVATIA.Data.EPSSQL
                 }
                 if (op == null)
                     break;
-                var Args = expression.Split(op.ToCharArray());
+                var Args = expression.Split(new[] { op }, 2, StringSplitOptions.None);
                 if (Args.Length > 1)
                 {
                     Expression = new EPSSQLExpression();
-                    Expression._PropertyName = Args[0];
+                    Expression._PropertyName = Args[0].Trim();
                     Expression._Statement = (eSQLStatement)i;
-                    Expression._PropertyValue1 = Args[1];
+                    Expression._PropertyValue1 = Args[1].Trim();
                     break;
                 }
             }
@@ -354,7 +355,7 @@ namespace ZALVATIA.Data.EPSSQL
                     }
                 }
                 if (this._Statement == eSQLStatement.BTW)
-                    _p1.ParameterName = string.Format("@{0}_{1}", parameterName, "FROM");
+                    _p1.ParameterName = string.Format("{0}_{1}", parameterName, "FROM");
                 else
                     _p1.ParameterName = string.Format("{0}", parameterName);
                 switch (fieldType.Name)
@@ -387,7 +388,7 @@ namespace ZALVATIA.Data.EPSSQL
                 if (_Statement == eSQLStatement.BTW)
                 {
                     _p2 = cmd.CreateParameter();
-                    _p2.ParameterName = string.Format("@{0}_{1}", parameterName, "TO");
+                    _p2.ParameterName = string.Format("{0}_{1}", parameterName, "TO");
                     _p2.DbType = _p1.DbType;
                     _p2.Size = _p1.Size;
                     _p2.Value = this._PropertyValue2;
@@ -396,7 +397,7 @@ namespace ZALVATIA.Data.EPSSQL
             }
         }
 
-        internal string getParamSQLString(EPSSQLMapper Mapper)
+        internal string getParamSQLString(EPSSQLMapper Mapper, eDBTipo DBTipo)
         {
             string ret = "";
             string Statement = "";
@@ -467,7 +468,7 @@ namespace ZALVATIA.Data.EPSSQL
                                 ret = string.Format("({0}{1}{2})", Operator, Statement, _p1.ParameterName);
                                 break;
                             case eSQLStatement.LIKE:
-                                ret = string.Format("({0}{1}'%'+{2}+'%')", Operator, Statement, _p1.ParameterName);
+                                ret = string.Format(DBTipo == eDBTipo.SQLITE ? "({0}{1}'%'||{2}||'%')" : "({0}{1}'%'+{2}+'%')", Operator, Statement, _p1.ParameterName);
                                 break;
                         }
                         break;

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.OleDb;
 using System.Data.SqlClient;
+using System.Data.SQLite;
 using System.Text;
 using System.Web;
 
@@ -25,6 +26,10 @@ namespace ZALVATIA.Data.EPSSQL
         /// Tipo Database su cui agisce la Query
         /// </summary>
         private eDBTipo _DBTipo;
+        /// <summary>
+        /// Se true la query gira in una richiesta web e prende il SessionID da HttpContext
+        /// </summary>
+        private bool _WebMode;
         /// <summary>
         /// Tipo dell'Entity di dominio
         /// </summary>
@@ -49,10 +54,11 @@ namespace ZALVATIA.Data.EPSSQL
         /// <summary>
         /// COSTRUTTORE
         /// </summary>
-        internal EPSSQLQuery(Type DomainEntityType, EPSSQLDBAdapter Adapter, eDBTipo DBTipo)
+        internal EPSSQLQuery(Type DomainEntityType, EPSSQLDBAdapter Adapter, eDBTipo DBTipo, bool WebMode)
         {
             _da = Adapter;
             _DBTipo = DBTipo;
+            _WebMode = WebMode;
 
             if (DomainEntityType != null)
             {
@@ -130,11 +136,13 @@ namespace ZALVATIA.Data.EPSSQL
             //Crea una stringa per la debugstring
             StringBuilder DebugString = new StringBuilder();
 
-            string SessionID = HttpContext.Current.Session != null ? HttpContext.Current.Session.SessionID : "temp";
+            string SessionID = _WebMode && HttpContext.Current.Session != null ? HttpContext.Current.Session.SessionID : "temp";
+            //SQL_SERVER2012 pagina come SQL_SERVER
+            bool SqlServer = _DBTipo == eDBTipo.SQL_SERVER || _DBTipo == eDBTipo.SQL_SERVER2012;
 
             #region select
 
-            if (PageNumber != null & PageSize != null & _DBTipo == eDBTipo.SQL_SERVER)
+            if (PageNumber != null & PageSize != null & SqlServer)
             {
                 SelectPart.Append(string.Format("IF OBJECT_ID(N'tempdb..#{0}', N'U') IS NOT NULL DROP TABLE #{0}; ", SessionID));
             }
@@ -148,7 +156,7 @@ namespace ZALVATIA.Data.EPSSQL
                 
             }
 
-            if (PageNumber != null & PageSize != null & _DBTipo == eDBTipo.SQL_SERVER)
+            if (PageNumber != null & PageSize != null & SqlServer)
             {
                 SelectPart.Append(string.Format(" INTO #{0} ", SessionID));
             }
@@ -168,7 +176,7 @@ namespace ZALVATIA.Data.EPSSQL
                 foreach (EPSSQLExpression e in _lExpressions)
                 {
                     e.createSQLParameters(_DomEntity.Mapper, _da.SelectCommand);
-                    WherePart.Append(string.Format("{0}{1}", separator, e.getParamSQLString(_DomEntity.Mapper)));
+                    WherePart.Append(string.Format("{0}{1}", separator, e.getParamSQLString(_DomEntity.Mapper, _DBTipo)));
                     separator = " AND ";
                 }
 
@@ -192,7 +200,7 @@ namespace ZALVATIA.Data.EPSSQL
             //Verifico la presenza di ordinamenti
             if (_lOrders.Count > 0)
             {
-                if (_DBTipo != eDBTipo.SQL_SERVER)
+                if (!SqlServer)
                 {
                     foreach (EPSSQLOrder o in _lOrders)
                     {
@@ -214,7 +222,7 @@ namespace ZALVATIA.Data.EPSSQL
             }
             else if (_DomEntity.Mapper.findField("DBDATEINS"))
             {
-                if (_DBTipo != eDBTipo.SQL_SERVER)
+                if (!SqlServer)
                 {
                     OrderPart.Append(string.Format("{0}{1}", separator, EPSSQLOrder.Order("DBDATEINS", EPSSQLOrder.eOrderType.ASC).getSQL(_DomEntity.Mapper)));
                 }
@@ -232,7 +240,7 @@ namespace ZALVATIA.Data.EPSSQL
 
 
             //costruisco la stored procedure completa
-            if (_DBTipo == eDBTipo.SQL_SERVER)
+            if (SqlServer)
             {
                 if (PageNumber != null & PageSize != null)
                 {
@@ -477,7 +485,7 @@ namespace ZALVATIA.Data.EPSSQL
             {
                 //Recupero scope identity
                 int.TryParse(
-                    _da.executeSQL(@"SELECT @@IDENTITY", CommandType.Text, null, eDBTipoRisultato.SCALARE).Tables[0].Rows[0]["RESULT"].ToString()
+                    _da.executeSQL(_DBTipo == eDBTipo.SQLITE ? "SELECT last_insert_rowid()" : @"SELECT @@IDENTITY", CommandType.Text, null, eDBTipoRisultato.SCALARE).Tables[0].Rows[0]["RESULT"].ToString()
                     , out ResultCode);
 
                 //Attribuisco alla entity l'id
@@ -541,6 +549,7 @@ namespace ZALVATIA.Data.EPSSQL
                             separatorInsert += string.Format("{0}{1}", separator, field.Column);
                             break;
                         case eDBTipo.MS_ACCESS:
+                        case eDBTipo.SQLITE:
                             separatorInsert += string.Format("{0}{1}", separator, field.Column);
                             break;
                     }
@@ -674,6 +683,8 @@ namespace ZALVATIA.Data.EPSSQL
                 _da.UpdateCommand.Parameters.Clear();
                 //Costruisco il comando per la cancellazione 
                 strDeleteSet.Append(string.Format("UPDATE {0} SET ", _DomEntity.Mapper.Table));
+                //SQLite non accetta il nome della tabella davanti alle colonne di SET
+                string SetTable = _DBTipo == eDBTipo.SQLITE ? "" : _DomEntity.Mapper.Table + ".";
 
                 //Aggiungo il campo DBDEL
                 //Preparo i parametri (DA INSERIRE in updatecommand.Parameters)
@@ -685,7 +696,7 @@ namespace ZALVATIA.Data.EPSSQL
                 _da.UpdateCommand.Parameters.Add(ParamSQL);
 
                 //Preparo la singola operazione
-                strDeleteSet.Append(string.Format("{0}{1} = {2}", separator, _DomEntity.Mapper.Table + ".DBDEL", ParamSQL.ParameterName));
+                strDeleteSet.Append(string.Format("{0}{1} = {2}", separator, SetTable + "DBDEL", ParamSQL.ParameterName));
 
                 //Preparo la debugstring
                 strParams.Append(string.Format("{0}{1} = {2}({3})", separator, ParamSQL.ParameterName, ParamSQL.Value, ParamSQL.DbType));
@@ -704,7 +715,7 @@ namespace ZALVATIA.Data.EPSSQL
                 _da.UpdateCommand.Parameters.Add(ParamSQL);
 
                 //Preparo la singola operazione
-                strDeleteSet.Append(string.Format("{0}{1} = {2}", separator, _DomEntity.Mapper.Table + ".DBUSERDEL", ParamSQL.ParameterName));
+                strDeleteSet.Append(string.Format("{0}{1} = {2}", separator, SetTable + "DBUSERDEL", ParamSQL.ParameterName));
 
                 //Preparo la debugstring
                 strParams.Append(string.Format("{0}{1} = {2}({3})", separator, ParamSQL.ParameterName, ParamSQL.Value, ParamSQL.DbType));
@@ -723,7 +734,7 @@ namespace ZALVATIA.Data.EPSSQL
                 _da.UpdateCommand.Parameters.Add(ParamSQL);
 
                 //Preparo la singola operazione
-                strDeleteSet.Append(string.Format("{0}{1} = {2}", separator, _DomEntity.Mapper.Table + ".DBDATEDEL", ParamSQL.ParameterName));
+                strDeleteSet.Append(string.Format("{0}{1} = {2}", separator, SetTable + "DBDATEDEL", ParamSQL.ParameterName));
 
                 //Preparo la debugstring
                 strParams.Append(string.Format("{0}{1} = {2}({3})", separator, ParamSQL.ParameterName, ParamSQL.Value, ParamSQL.DbType));
@@ -798,6 +809,9 @@ namespace ZALVATIA.Data.EPSSQL
                     break;
                 case eDBTipo.MS_ACCESS:
                     ParamSQL = new OleDbParameter();
+                    break;
+                case eDBTipo.SQLITE:
+                    ParamSQL = new SQLiteParameter();
                     break;
             }
             ParamSQL.ParameterName = Param;
@@ -922,7 +936,7 @@ namespace ZALVATIA.Data.EPSSQL
                     }
 
                     //Crea una stringa sessionID
-                    string SessionID = HttpContext.Current.Session.SessionID;
+                    string SessionID = _WebMode && HttpContext.Current.Session != null ? HttpContext.Current.Session.SessionID : "temp";
                     //Aggiungo la token di drop
                     sb.Append(string.Format("IF OBJECT_ID(N'tempdb..#{0}', N'U') IS NOT NULL DROP TABLE #{0};", SessionID));
 
