@@ -250,14 +250,15 @@ namespace ZALVATIA.Data.EF
             return save(entity, true);
         }
         /// <summary>
-        /// An existing row is found by key. For a new row, logical entities get the insert date and
-        /// the update date set to the same moment. For an existing row, the stored copy is detached
-        /// and the incoming entity is attached as Modified, so every column is written.
+        /// An existing row is found by key, looked up only where the keys are defined. For a new
+        /// row, logical entities get the insert date and the update date set to the same moment. For
+        /// an existing row, the stored copy is detached and the incoming entity is attached as
+        /// Modified, so every column is written.
         /// </summary>
         private bool save(T entity, bool savechanges)
         {
             //Recupero le chiavi del record
-            T entity2 = this.load(this.getKeyValues(entity));
+            T entity2 = this.areKeysDefined(entity) ? this.load(this.getKeyValues(entity)) : null;
             if (entity2 == null)
             {
                 Set.Add(entity);
@@ -353,7 +354,7 @@ namespace ZALVATIA.Data.EF
                 }
                 else
                 {
-                    Set.Remove(entity2);
+                    Ctx.Entry(entity2).State = EntityState.Deleted;
                 }
             }
             if (savechanges)
