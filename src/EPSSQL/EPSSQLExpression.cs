@@ -92,7 +92,7 @@ namespace ZALVATIA.Data.EPSSQL
         {
             EPSSQLExpression Expression = null;
 
-            // Gli operatori di due caratteri prima di =, < e >
+            // The two-character operators are tried before =, < and >
             foreach (int i in new[] { 1, 2, 4, 0, 3, 5, 6 })
             {
                 string op;
