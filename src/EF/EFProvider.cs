@@ -132,7 +132,8 @@ namespace ZALVATIA.Data.EF
         {
             IQueryable<T> q = Set.AsQueryable<T>();
             q = applyWhere(q, where);
-            q = ApplyOrdersQueryable(q, orders);
+            // Without orders the page is sorted by the key, since Skip needs a sorted query.
+            q = ApplyOrdersQueryable(q, orders != null && orders.Count > 0 ? orders : getKeyNames(typeof(T)));
             // The page is read first; the count then runs as a second query over the same filter,
             // ignoring Skip and Take.
             IList<T> rows = q.Skip(Skip).Take(Take).ToList<T>();
@@ -143,7 +144,7 @@ namespace ZALVATIA.Data.EF
         {
             IQueryable<T> q = Set.AsQueryable<T>();
             q = applyWhere(q, where);
-            q = ApplyOrdersQueryable(q, orders);
+            q = ApplyOrdersQueryable(q, orders != null && orders.Count > 0 ? orders : getKeyNames(typeof(T)));
             IList<T> rows = q.Skip(Skip).Take(Take).ToList<T>();
             int tot = q.Count();
             return new EFPagedResult<T>(rows, tot);
@@ -339,7 +340,7 @@ namespace ZALVATIA.Data.EF
         {
             bool esito=true;
             T entity2 = default(T);
-            if (getKeyValues(entity) != null)
+            if (entity != null && getKeyValues(entity) != null)
             {
                 entity2 = this.load(getKeyValues(entity));
             }

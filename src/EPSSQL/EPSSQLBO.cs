@@ -172,7 +172,10 @@ namespace ZALVATIA.Data.EPSSQL
                 //scorro le colonne stringa e ne eseguo il trimEnd
                 foreach (DataColumn DC in stringColumns)
                 {
-                    DR[DC] = DR[DC].ToString().TrimEnd();
+                    if (DR[DC] != DBNull.Value)
+                    {
+                        DR[DC] = DR[DC].ToString().TrimEnd();
+                    }
                 }
             }
             //svuoto la lista

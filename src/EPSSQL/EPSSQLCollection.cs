@@ -98,10 +98,11 @@ namespace ZALVATIA.Data.EPSSQL
             {
 
 
-                // With an empty list, or no change since the last build, the previous table is
-                // returned as is, which may be null.
-                if ((_lDomain.Count > 0) && _bDomainListChanged)
+                // With no change since the last build, the previous table is returned as is, which
+                // may be null. A collection made without a type takes the mapper of its first entity.
+                if (_bDomainListChanged && (_Mapper != null || _lDomain.Count > 0))
                 {
+                    _Mapper = _Mapper ?? _lDomain[0].Mapper;
                     _dt = new DataTable();
 
                     // Named after TableSelect, so a table built here and a table loaded through
@@ -133,8 +134,8 @@ namespace ZALVATIA.Data.EPSSQL
             {
                 _dt = value;
 
-                // Clear does not set the changed flag, and the flag is reset below, so the getter
-                // hands back this same table object until the list is changed again.
+                // The flag that Clear sets is reset below, so the getter hands back this same table
+                // object until the list is changed again.
                 this.Clear();
 
                 foreach (DataRow dr in _dt.Rows)
@@ -162,13 +163,10 @@ namespace ZALVATIA.Data.EPSSQL
             return _lDomain.IndexOf(item);
         }
 
-        /// <summary>
-        /// Insert and Clear leave the changed flag alone, so after only these calls the Table
-        /// getter can return a table that no longer matches the list.
-        /// </summary>
         public void Insert(int index, EPSSQLEntity item)
         {
             _lDomain.Insert(index, item);
+            _bDomainListChanged = true;
         }
 
         public void RemoveAt(int index)
@@ -199,6 +197,7 @@ namespace ZALVATIA.Data.EPSSQL
         public void Clear()
         {
             _lDomain.Clear();
+            _bDomainListChanged = true;
         }
 
         public bool Contains(EPSSQLEntity item)

@@ -78,7 +78,8 @@ namespace ZALVATIA.Data.EPSSQL
             }
             catch
             {
-
+                // A malformed connection string fails here with its own cause.
+                throw;
             }
         }
         #endregion Costruttori
@@ -88,8 +89,7 @@ namespace ZALVATIA.Data.EPSSQL
         {
             try
             {
-                // A bad connection string can already fail in the constructor, whose errors are
-                // swallowed; the null connection then throws here and this returns false.
+                // A connection that cannot be opened throws here and this returns false.
                 _conn.Open();
                 _conn.Close();
                 return true;

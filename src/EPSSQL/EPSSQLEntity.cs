@@ -383,8 +383,9 @@ namespace ZALVATIA.Data.EPSSQL
         }
 
         /// <summary>
-        /// Read or write by field alias; every failure, including an unknown alias, is swallowed,
-        /// so a get then returns null and a set silently does nothing.
+        /// Read or write by field alias; a get swallows every failure, including an unknown alias,
+        /// and returns null. A set throws when the value does not fit or the alias is unknown, but
+        /// skips an audit field on an entity that does not manage them.
         /// </summary>
         public object this[string FieldName]
         {
@@ -439,7 +440,10 @@ namespace ZALVATIA.Data.EPSSQL
                 }
                 catch 
                 { 
-                    
+                    if (DLogica || !_lRecordProperties.Contains(FieldName))
+                    {
+                        throw;
+                    }
                 }
             }
         }

@@ -179,7 +179,7 @@ namespace ZALVATIA.Data.EPSSQL
                     break;
             }
             Operator = Mapper != null ? Mapper.nameAsSQLColumn(_PropertyName) : _PropertyName;
-            Type tmType = Mapper != null ? Mapper.Fields.Find(predicateMapperField).Type : _PropertyValue1.GetType();
+            Type tmType = Mapper != null && _PropertyValue1 != DBNull.Value ? Mapper.Fields.Find(predicateMapperField).Type : _PropertyValue1.GetType();
             switch (tmType.Name)
             {
                 case "Byte":
@@ -187,7 +187,7 @@ namespace ZALVATIA.Data.EPSSQL
                 case "Int32":
                 case "Int64":
                 case "Decimal":
-                    sql = string.Format("({0}{1}{2})", Operator, Statement, _PropertyValue1);
+                    sql = string.Format(_Statement == eSQLStatement.BTW ? "({0}{1}{2} AND {3})" : "({0}{1}{2})", Operator, Statement, _PropertyValue1, _PropertyValue2);
                     break;
                 case "Boolean":
                     sql = string.Format("({0}{1}{2})", Operator, Statement, ((bool)_PropertyValue1 ? 1 : 0));
@@ -197,7 +197,12 @@ namespace ZALVATIA.Data.EPSSQL
                     {
                         case eSQLStatement.EQ:
                         case eSQLStatement.NE:
-                            sql = string.Format("({0}{1}'{2}')", Operator, Statement, Convert.ToString(_PropertyValue1).Replace("'", "''"));
+                        case eSQLStatement.LE:
+                        case eSQLStatement.LT:
+                        case eSQLStatement.GE:
+                        case eSQLStatement.GT:
+                        case eSQLStatement.BTW:
+                            sql = string.Format(_Statement == eSQLStatement.BTW ? "({0}{1}'{2}' AND '{3}')" : "({0}{1}'{2}')", Operator, Statement, Convert.ToString(_PropertyValue1).Replace("'", "''"), Convert.ToString(_PropertyValue2).Replace("'", "''"));
                             break;
                         case eSQLStatement.LIKE:
                             sql = string.Format("({0}{1}'%{2}%')", Operator, Statement, Convert.ToString(_PropertyValue1).Replace("'", "''"));
@@ -208,19 +213,18 @@ namespace ZALVATIA.Data.EPSSQL
                     switch (_Statement)
                     {
                         case eSQLStatement.EQ:
+                        case eSQLStatement.NE:
+                        case eSQLStatement.LE:
+                        case eSQLStatement.LT:
+                        case eSQLStatement.GE:
+                        case eSQLStatement.GT:
                             switch (DBTipo)
                             {
+                                case eDBTipo.SQL_SERVER_CE:
                                 case eDBTipo.SQL_SERVER:
+                                case eDBTipo.SQL_SERVER2012:
                                     sql = string.Format("{0}{1}CONVERT(DATETIME,'{2}',103)", Operator, Statement, string.Format("{0:dd/MM/yyyy}", _PropertyValue1));
                                     break;
-                                case eDBTipo.MS_ACCESS:
-                                    sql = string.Format("{0}{1}#{2}#", Operator, Statement, string.Format("{0:MM/dd/yyyy}", _PropertyValue1));
-                                    break;
-                            }
-                            break;
-                        case eSQLStatement.LT:
-                            switch (DBTipo)
-                            {
                                 case eDBTipo.MS_ACCESS:
                                     sql = string.Format("{0}{1}#{2}#", Operator, Statement, string.Format("{0:MM/dd/yyyy}", _PropertyValue1));
                                     break;
@@ -229,6 +233,11 @@ namespace ZALVATIA.Data.EPSSQL
                         case eSQLStatement.BTW:
                             switch (DBTipo)
                             {
+                                case eDBTipo.SQL_SERVER_CE:
+                                case eDBTipo.SQL_SERVER:
+                                case eDBTipo.SQL_SERVER2012:
+                                    sql = string.Format("{0}{1}CONVERT(DATETIME,'{2}',103) AND CONVERT(DATETIME,'{3}',103)", Operator, Statement, string.Format("{0:dd/MM/yyyy}", _PropertyValue1), string.Format("{0:dd/MM/yyyy}", _PropertyValue2));
+                                    break;
                                 case eDBTipo.MS_ACCESS:
                                     sql = string.Format("{0}{1}#{2}# AND #{3}#", Operator, Statement, string.Format("{0:MM/dd/yyyy}", _PropertyValue1), string.Format("{0:MM/dd/yyyy}", _PropertyValue2));
                                     break;
@@ -281,7 +290,7 @@ namespace ZALVATIA.Data.EPSSQL
                 case "Int32":
                 case "Int64":
                 case "Decimal":
-                    sql = string.Format("({0}{1}{2})", _PropertyName, Statement, _PropertyValue1);
+                    sql = string.Format(_Statement == eSQLStatement.BTW ? "({0}{1}{2} AND {3})" : "({0}{1}{2})", _PropertyName, Statement, _PropertyValue1, _PropertyValue2);
                     break;
                 case "Boolean":
                     sql = string.Format("({0}{1}{2})", _PropertyName, Statement, ((bool)_PropertyValue1 ? 1 : 0));
@@ -291,7 +300,12 @@ namespace ZALVATIA.Data.EPSSQL
                     {
                         case eSQLStatement.EQ:
                         case eSQLStatement.NE:
-                            sql = string.Format("({0}{1}'{2}')", _PropertyName, Statement, Convert.ToString(_PropertyValue1).Replace("'", "''"));
+                        case eSQLStatement.LE:
+                        case eSQLStatement.LT:
+                        case eSQLStatement.GE:
+                        case eSQLStatement.GT:
+                        case eSQLStatement.BTW:
+                            sql = string.Format(_Statement == eSQLStatement.BTW ? "({0}{1}'{2}' AND '{3}')" : "({0}{1}'{2}')", _PropertyName, Statement, Convert.ToString(_PropertyValue1).Replace("'", "''"), Convert.ToString(_PropertyValue2).Replace("'", "''"));
                             break;
                         case eSQLStatement.LIKE:
                             sql = string.Format("({0}{1}'%{2}%')", _PropertyName, Statement, Convert.ToString(_PropertyValue1).Replace("'", "''"));
@@ -302,20 +316,18 @@ namespace ZALVATIA.Data.EPSSQL
                     switch (_Statement)
                     {
                         case eSQLStatement.EQ:
+                        case eSQLStatement.NE:
+                        case eSQLStatement.LE:
+                        case eSQLStatement.LT:
+                        case eSQLStatement.GE:
+                        case eSQLStatement.GT:
                             switch (DBTipo)
                             {
                                 case eDBTipo.SQL_SERVER_CE:
                                 case eDBTipo.SQL_SERVER:
+                                case eDBTipo.SQL_SERVER2012:
                                     sql = string.Format("{0}{1}CONVERT(DATETIME,'{2}',103)", _PropertyName, Statement, string.Format("{0:dd/MM/yyyy}", _PropertyValue1));
                                     break;
-                                case eDBTipo.MS_ACCESS:
-                                    sql = string.Format("{0}{1}#{2}#", _PropertyName, Statement, string.Format("{0:MM/dd/yyyy}", _PropertyValue1));
-                                    break;
-                            }
-                            break;
-                        case eSQLStatement.LT:
-                            switch (DBTipo)
-                            {
                                 case eDBTipo.MS_ACCESS:
                                     sql = string.Format("{0}{1}#{2}#", _PropertyName, Statement, string.Format("{0:MM/dd/yyyy}", _PropertyValue1));
                                     break;
@@ -324,6 +336,11 @@ namespace ZALVATIA.Data.EPSSQL
                         case eSQLStatement.BTW:
                             switch (DBTipo)
                             {
+                                case eDBTipo.SQL_SERVER_CE:
+                                case eDBTipo.SQL_SERVER:
+                                case eDBTipo.SQL_SERVER2012:
+                                    sql = string.Format("{0}{1}CONVERT(DATETIME,'{2}',103) AND CONVERT(DATETIME,'{3}',103)", _PropertyName, Statement, string.Format("{0:dd/MM/yyyy}", _PropertyValue1), string.Format("{0:dd/MM/yyyy}", _PropertyValue2));
+                                    break;
                                 case eDBTipo.MS_ACCESS:
                                     sql = string.Format("{0}{1}#{2}# AND #{3}#", _PropertyName, Statement, string.Format("{0:MM/dd/yyyy}", _PropertyValue1), string.Format("{0:MM/dd/yyyy}", _PropertyValue2));
                                     break;
@@ -348,7 +365,7 @@ namespace ZALVATIA.Data.EPSSQL
                 _p2 = null;
                 for (int i = 1; i <= 5; i++)
                 {
-                    if (!cmd.Parameters.Contains(string.Format("@{0}_{1}", parameterName, i)))
+                    if (!cmd.Parameters.Contains(string.Format(this._Statement == eSQLStatement.BTW ? "@{0}_{1}_FROM" : "@{0}_{1}", parameterName, i)))
                     { // não existe
                         parameterName = string.Format("@{0}_{1}", parameterName, i);
                         break;
@@ -465,7 +482,14 @@ namespace ZALVATIA.Data.EPSSQL
                         {
                             case eSQLStatement.EQ:
                             case eSQLStatement.NE:
+                            case eSQLStatement.LE:
+                            case eSQLStatement.LT:
+                            case eSQLStatement.GE:
+                            case eSQLStatement.GT:
                                 ret = string.Format("({0}{1}{2})", Operator, Statement, _p1.ParameterName);
+                                break;
+                            case eSQLStatement.BTW:
+                                ret = string.Format("({0}{1}{2} AND {3})", Operator, Statement, _p1.ParameterName, _p2.ParameterName);
                                 break;
                             case eSQLStatement.LIKE:
                                 ret = string.Format(DBTipo == eDBTipo.SQLITE ? "({0}{1}'%'||{2}||'%')" : "({0}{1}'%'+{2}+'%')", Operator, Statement, _p1.ParameterName);

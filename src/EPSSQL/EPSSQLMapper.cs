@@ -69,7 +69,7 @@ namespace ZALVATIA.Data.EPSSQL
 
         /// <summary>
         /// Returns an empty string when no field has that alias; indexing a DataRow with it throws,
-        /// which the entity's string indexer swallows.
+        /// which the entity's string indexer swallows on a get.
         /// </summary>
         public string nameAsSQLColumnAlias(string FieldName)
         {

@@ -342,10 +342,17 @@ namespace ZALVATIA.Data.EPSSQL
             _da.UpdateCommand.CommandText = createUPDATE(Entity);
             //Apro la connessione al DB
             _da.UpdateCommand.Connection.Open();
-            //Eseguo l'update e restituisco il risultato
-            int ret = _da.UpdateCommand.ExecuteNonQuery();
-            //Chiudo la connessione al DB
-            _da.UpdateCommand.Connection.Close();
+            int ret;
+            try
+            {
+                //Eseguo l'update e restituisco il risultato
+                ret = _da.UpdateCommand.ExecuteNonQuery();
+            }
+            finally
+            {
+                //Chiudo la connessione al DB
+                _da.UpdateCommand.Connection.Close();
+            }
             //Azzero il cmapo Changed su tutti i campi della collection modificata
             foreach (EPSSQLMapperField field in Entity.Mapper.Fields)
             {
@@ -479,20 +486,26 @@ namespace ZALVATIA.Data.EPSSQL
             _da.InsertCommand.CommandText = createINSERT(Entity);
             //Apro la connessione al DB
             _da.InsertCommand.Connection.Open();
-            //Eseguo l'insert e restituisco il risultato
-            int ret = _da.InsertCommand.ExecuteNonQuery();
-            if (ret == 1)
+            try
             {
-                //Recupero scope identity
-                int.TryParse(
-                    _da.executeSQL(_DBTipo == eDBTipo.SQLITE ? "SELECT last_insert_rowid()" : @"SELECT @@IDENTITY", CommandType.Text, null, eDBTipoRisultato.SCALARE).Tables[0].Rows[0]["RESULT"].ToString()
-                    , out ResultCode);
+                //Eseguo l'insert e restituisco il risultato
+                int ret = _da.InsertCommand.ExecuteNonQuery();
+                if (ret == 1)
+                {
+                    //Recupero scope identity
+                    int.TryParse(
+                        _da.executeSQL(_DBTipo == eDBTipo.SQLITE ? "SELECT last_insert_rowid()" : @"SELECT @@IDENTITY", CommandType.Text, null, eDBTipoRisultato.SCALARE).Tables[0].Rows[0]["RESULT"].ToString()
+                        , out ResultCode);
 
-                //Attribuisco alla entity l'id
-                Entity[_DomEntity.Mapper.ID.Alias] = ResultCode;
+                    //Attribuisco alla entity l'id
+                    Entity[_DomEntity.Mapper.ID.Alias] = ResultCode;
+                }
             }
-            //Chiudo la connessione al DB
-            _da.InsertCommand.Connection.Close();
+            finally
+            {
+                //Chiudo la connessione al DB
+                _da.InsertCommand.Connection.Close();
+            }
             //Azzero il cmapo Changed su tutti i campi della collection modificata
             foreach (EPSSQLMapperField field in Entity.Mapper.Fields)
             {
@@ -634,8 +647,14 @@ namespace ZALVATIA.Data.EPSSQL
             int ret = 0;
             //Eseguo la query sul DB
             cmdAction.Connection.Open();
-            ret = cmdAction.ExecuteNonQuery();
-            cmdAction.Connection.Close();
+            try
+            {
+                ret = cmdAction.ExecuteNonQuery();
+            }
+            finally
+            {
+                cmdAction.Connection.Close();
+            }
             //restituisco il risultato dell'operazione
             return ret > 0;
         }
@@ -908,6 +927,7 @@ namespace ZALVATIA.Data.EPSSQL
             switch (_DBTipo)
             {
                 case eDBTipo.SQL_SERVER:
+                case eDBTipo.SQL_SERVER2012:
                     //Preparo la query per sql server
                     string separator = "WHERE ";
                     //Crea uno stringBuilder per la WHERE
@@ -941,7 +961,7 @@ namespace ZALVATIA.Data.EPSSQL
                     sb.Append(string.Format("IF OBJECT_ID(N'tempdb..#{0}', N'U') IS NOT NULL DROP TABLE #{0};", SessionID));
 
                     //Aggiungo l'insert into
-                    int index = SelectSQL.IndexOf("FROM", StringComparison.CurrentCulture);
+                    int index = SelectSQL.IndexOf("FROM", StringComparison.CurrentCultureIgnoreCase);
                     SelectSQL = SelectSQL.Insert(index, string.Format(" INTO #{0} ", SessionID));
                     sb.Append(string.Format("{0} {1};", SelectSQL, WHERE.ToString()));
 

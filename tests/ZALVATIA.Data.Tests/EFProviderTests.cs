@@ -153,6 +153,8 @@ namespace ZALVATIA.Data.Tests
             EFPagedResult<Articolo> page = _articoli.load(new List<string> { "QTA > 1" }, new List<string> { "QTA" }, 1, 1);
             Assert.Equal("Dado", Names(page.Rows));
             Assert.Equal(3, page.Total);
+            page = _articoli.load(new List<string>(), null, 1, 1);
+            Assert.Equal("Bullone", Names(page.Rows));
         }
 
         [Fact]
@@ -184,6 +186,7 @@ namespace ZALVATIA.Data.Tests
         {
             Assert.True(_note.delete(new Nota { ID = 1 }));
             Assert.True(_note.delete(2));
+            Assert.True(_note.delete(99));
             Assert.Equal("tre", string.Join(",", new NotaProvider(Fresh()).load().Select(n => n.TESTO)));
 
             Assert.True(_articoli.delete(new List<int> { 1, 2 }));

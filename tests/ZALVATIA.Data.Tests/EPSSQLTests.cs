@@ -162,6 +162,18 @@ namespace ZALVATIA.Data.Tests
         }
 
         [Fact]
+        public void Indexer_RefusesAValueThatDoesNotFitButSkipsAuditFieldsOfAPlainEntity()
+        {
+            Cliente c = new Cliente();
+            Assert.ThrowsAny<ArgumentException>(() => c["Eta"] = "trenta");
+            Assert.ThrowsAny<ArgumentException>(() => c["Cognome"] = "Rossi");
+            Prodotto p = new Prodotto();
+            p["Nome"] = "Burro";
+            Assert.True(_prodotti.salva(p));
+            Assert.Equal(3L, Sql("SELECT COUNT(*) FROM PRODOTTI"));
+        }
+
+        [Fact]
         public void cancella_RemovesAPlainRowAndMarksALogicalOne()
         {
             Assert.True(_prodotti.cancella(_prodotti.carica(1)));
@@ -201,6 +213,29 @@ namespace ZALVATIA.Data.Tests
             var values = (IDictionary<string, string>)l.getValues()[1];
             Assert.Equal("45", values["Eta"]);
             Assert.Equal("", values["Note"]);
+        }
+
+        [Fact]
+        public void CollectionTable_FollowsEveryChangeOfTheList()
+        {
+            EPSSQLCollection l = _clienti.carica();
+            Assert.Equal(2, l.Table.Rows.Count);
+            Cliente c = new Cliente();
+            c["Nome"] = "Dario";
+            l.Insert(0, c);
+            Assert.Equal("Dario", l.Table.Rows[0]["CLIENTI_NOME"]);
+            l.RemoveAt(0);
+            l.RemoveAt(0);
+            l.RemoveAt(0);
+            Assert.Empty(l.Table.Rows);
+            l.Add(c);
+            Assert.Single(l.Table.Rows);
+            l.Clear();
+            Assert.Empty(l.Table.Rows);
+
+            EPSSQLCollection nuova = new EPSSQLCollection();
+            nuova.Add(c);
+            Assert.Equal("Dario", nuova.Table.Rows[0]["CLIENTI_NOME"]);
         }
     }
 }
