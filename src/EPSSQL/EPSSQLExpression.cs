@@ -93,30 +93,30 @@ namespace ZALVATIA.Data.EPSSQL
             EPSSQLExpression Expression = null;
 
             // The two-character operators are tried before =, < and >
-            foreach (int i in new[] { 1, 2, 4, 0, 3, 5, 6 })
+            foreach (eSQLStatement statement in new[] { eSQLStatement.NE, eSQLStatement.LE, eSQLStatement.GE, eSQLStatement.EQ, eSQLStatement.LT, eSQLStatement.GT, eSQLStatement.LIKE })
             {
                 string op;
-                switch (i)
+                switch (statement)
                 {
-                    case 0:
+                    case eSQLStatement.EQ:
                         op = "=";
                         break;
-                    case 1:
+                    case eSQLStatement.NE:
                         op = "<>";
                         break;
-                    case 2:
+                    case eSQLStatement.LE:
                         op = "<=";
                         break;
-                    case 3:
+                    case eSQLStatement.LT:
                         op = "<";
                         break;
-                    case 4:
+                    case eSQLStatement.GE:
                         op = ">=";
                         break;
-                    case 5:
+                    case eSQLStatement.GT:
                         op = ">";
                         break;
-                    case 6:
+                    case eSQLStatement.LIKE:
                         op = "LIKE";
                         break;
                     default:
@@ -130,7 +130,7 @@ namespace ZALVATIA.Data.EPSSQL
                 {
                     Expression = new EPSSQLExpression();
                     Expression._PropertyName = Args[0].Trim();
-                    Expression._Statement = (eSQLStatement)i;
+                    Expression._Statement = statement;
                     Expression._PropertyValue1 = Args[1].Trim();
                     break;
                 }
@@ -150,7 +150,7 @@ namespace ZALVATIA.Data.EPSSQL
         {
             string sql = "";
             string Statement = "";
-            string Operator;
+            string Column;
             switch (this._Statement)
             {
                 case eSQLStatement.EQ:
@@ -178,19 +178,19 @@ namespace ZALVATIA.Data.EPSSQL
                     Statement = " BETWEEN ";
                     break;
             }
-            Operator = Mapper != null ? Mapper.nameAsSQLColumn(_PropertyName) : _PropertyName;
-            Type tmType = Mapper != null && _PropertyValue1 != DBNull.Value ? Mapper.Fields.Find(predicateMapperField).Type : _PropertyValue1.GetType();
-            switch (tmType.Name)
+            Column = Mapper != null ? Mapper.nameAsSQLColumn(_PropertyName) : _PropertyName;
+            Type fieldType = Mapper != null && _PropertyValue1 != DBNull.Value ? Mapper.Fields.Find(predicateMapperField).Type : _PropertyValue1.GetType();
+            switch (fieldType.Name)
             {
                 case "Byte":
                 case "Int16":
                 case "Int32":
                 case "Int64":
                 case "Decimal":
-                    sql = string.Format(_Statement == eSQLStatement.BTW ? "({0}{1}{2} AND {3})" : "({0}{1}{2})", Operator, Statement, _PropertyValue1, _PropertyValue2);
+                    sql = string.Format(_Statement == eSQLStatement.BTW ? "({0}{1}{2} AND {3})" : "({0}{1}{2})", Column, Statement, _PropertyValue1, _PropertyValue2);
                     break;
                 case "Boolean":
-                    sql = string.Format("({0}{1}{2})", Operator, Statement, ((bool)_PropertyValue1 ? 1 : 0));
+                    sql = string.Format("({0}{1}{2})", Column, Statement, ((bool)_PropertyValue1 ? 1 : 0));
                     break;
                 case "String":
                     switch (_Statement)
@@ -202,10 +202,10 @@ namespace ZALVATIA.Data.EPSSQL
                         case eSQLStatement.GE:
                         case eSQLStatement.GT:
                         case eSQLStatement.BTW:
-                            sql = string.Format(_Statement == eSQLStatement.BTW ? "({0}{1}'{2}' AND '{3}')" : "({0}{1}'{2}')", Operator, Statement, Convert.ToString(_PropertyValue1).Replace("'", "''"), Convert.ToString(_PropertyValue2).Replace("'", "''"));
+                            sql = string.Format(_Statement == eSQLStatement.BTW ? "({0}{1}'{2}' AND '{3}')" : "({0}{1}'{2}')", Column, Statement, Convert.ToString(_PropertyValue1).Replace("'", "''"), Convert.ToString(_PropertyValue2).Replace("'", "''"));
                             break;
                         case eSQLStatement.LIKE:
-                            sql = string.Format("({0}{1}'%{2}%')", Operator, Statement, Convert.ToString(_PropertyValue1).Replace("'", "''"));
+                            sql = string.Format("({0}{1}'%{2}%')", Column, Statement, Convert.ToString(_PropertyValue1).Replace("'", "''"));
                             break;
                     }
                     break;
@@ -223,10 +223,10 @@ namespace ZALVATIA.Data.EPSSQL
                                 case eDBTipo.SQL_SERVER_CE:
                                 case eDBTipo.SQL_SERVER:
                                 case eDBTipo.SQL_SERVER2012:
-                                    sql = string.Format("{0}{1}CONVERT(DATETIME,'{2}',103)", Operator, Statement, string.Format("{0:dd/MM/yyyy}", _PropertyValue1));
+                                    sql = string.Format("{0}{1}CONVERT(DATETIME,'{2}',103)", Column, Statement, string.Format("{0:dd/MM/yyyy}", _PropertyValue1));
                                     break;
                                 case eDBTipo.MS_ACCESS:
-                                    sql = string.Format("{0}{1}#{2}#", Operator, Statement, string.Format("{0:MM/dd/yyyy}", _PropertyValue1));
+                                    sql = string.Format("{0}{1}#{2}#", Column, Statement, string.Format("{0:MM/dd/yyyy}", _PropertyValue1));
                                     break;
                             }
                             break;
@@ -236,17 +236,17 @@ namespace ZALVATIA.Data.EPSSQL
                                 case eDBTipo.SQL_SERVER_CE:
                                 case eDBTipo.SQL_SERVER:
                                 case eDBTipo.SQL_SERVER2012:
-                                    sql = string.Format("{0}{1}CONVERT(DATETIME,'{2}',103) AND CONVERT(DATETIME,'{3}',103)", Operator, Statement, string.Format("{0:dd/MM/yyyy}", _PropertyValue1), string.Format("{0:dd/MM/yyyy}", _PropertyValue2));
+                                    sql = string.Format("{0}{1}CONVERT(DATETIME,'{2}',103) AND CONVERT(DATETIME,'{3}',103)", Column, Statement, string.Format("{0:dd/MM/yyyy}", _PropertyValue1), string.Format("{0:dd/MM/yyyy}", _PropertyValue2));
                                     break;
                                 case eDBTipo.MS_ACCESS:
-                                    sql = string.Format("{0}{1}#{2}# AND #{3}#", Operator, Statement, string.Format("{0:MM/dd/yyyy}", _PropertyValue1), string.Format("{0:MM/dd/yyyy}", _PropertyValue2));
+                                    sql = string.Format("{0}{1}#{2}# AND #{3}#", Column, Statement, string.Format("{0:MM/dd/yyyy}", _PropertyValue1), string.Format("{0:MM/dd/yyyy}", _PropertyValue2));
                                     break;
                             }
                             break;
                     }
                     break;
                 case "DBNull":
-                    sql = string.Format("({0} IS {1}NULL)", Operator, (_Statement.Equals(eSQLStatement.EQ) ? "" : "NOT "));
+                    sql = string.Format("({0} IS {1}NULL)", Column, (_Statement.Equals(eSQLStatement.EQ) ? "" : "NOT "));
                     break;
             }
             return sql;
@@ -418,7 +418,7 @@ namespace ZALVATIA.Data.EPSSQL
         {
             string ret = "";
             string Statement = "";
-            string Operator;
+            string Column;
             Type fieldType;
 
             switch (this._Statement)
@@ -448,7 +448,7 @@ namespace ZALVATIA.Data.EPSSQL
                     Statement = " BETWEEN ";
                     break;
             }
-            Operator = Mapper != null ? Mapper.nameAsSQLColumn(_PropertyName) : _PropertyName;
+            Column = Mapper != null ? Mapper.nameAsSQLColumn(_PropertyName) : _PropertyName;
             fieldType = Mapper != null ? Mapper.Fields.Find(predicateMapperField).Type : _PropertyValue1.GetType();
             if (this._PropertyValue1 != DBNull.Value)
             {
@@ -467,15 +467,15 @@ namespace ZALVATIA.Data.EPSSQL
                             case eSQLStatement.LT:
                             case eSQLStatement.GE:
                             case eSQLStatement.GT:
-                                ret = string.Format("({0}{1}{2})", Operator, Statement, _p1.ParameterName);
+                                ret = string.Format("({0}{1}{2})", Column, Statement, _p1.ParameterName);
                                 break;
                             case eSQLStatement.BTW:
-                                ret = string.Format("({0}{1}{2} AND {3})", Operator, Statement, _p1.ParameterName, _p2.ParameterName);
+                                ret = string.Format("({0}{1}{2} AND {3})", Column, Statement, _p1.ParameterName, _p2.ParameterName);
                                 break;
                         }
                         break;
                     case "Boolean":
-                        ret = string.Format("({0}{1}{2})", Operator, Statement, _p1.ParameterName);
+                        ret = string.Format("({0}{1}{2})", Column, Statement, _p1.ParameterName);
                         break;
                     case "String":
                         switch (_Statement)
@@ -486,20 +486,20 @@ namespace ZALVATIA.Data.EPSSQL
                             case eSQLStatement.LT:
                             case eSQLStatement.GE:
                             case eSQLStatement.GT:
-                                ret = string.Format("({0}{1}{2})", Operator, Statement, _p1.ParameterName);
+                                ret = string.Format("({0}{1}{2})", Column, Statement, _p1.ParameterName);
                                 break;
                             case eSQLStatement.BTW:
-                                ret = string.Format("({0}{1}{2} AND {3})", Operator, Statement, _p1.ParameterName, _p2.ParameterName);
+                                ret = string.Format("({0}{1}{2} AND {3})", Column, Statement, _p1.ParameterName, _p2.ParameterName);
                                 break;
                             case eSQLStatement.LIKE:
-                                ret = string.Format(DBTipo == eDBTipo.SQLITE ? "({0}{1}'%'||{2}||'%')" : "({0}{1}'%'+{2}+'%')", Operator, Statement, _p1.ParameterName);
+                                ret = string.Format(DBTipo == eDBTipo.SQLITE ? "({0}{1}'%'||{2}||'%')" : "({0}{1}'%'+{2}+'%')", Column, Statement, _p1.ParameterName);
                                 break;
                         }
                         break;
                 }
             }
             else
-                ret = string.Format("({0} IS {1}NULL)", Operator, (_Statement.Equals(eSQLStatement.EQ) ? string.Empty : "NOT "));
+                ret = string.Format("({0} IS {1}NULL)", Column, (_Statement.Equals(eSQLStatement.EQ) ? string.Empty : "NOT "));
             return ret;
         }
     }
