@@ -135,9 +135,7 @@ namespace ZALVATIA.Data.EPSSQL
 
         public DataSet executeSQL()
         {
-            DataSet ds = null;
-
-            ds = new DataSet();
+            DataSet ds = new DataSet();
             // Fill opens and closes the connection itself when it is closed, using whatever the
             // caller put in SelectCommand.
             _da.Fill(ds);
@@ -170,12 +168,10 @@ namespace ZALVATIA.Data.EPSSQL
                 }
             }
 
-            ConnectionState connState;
-
-            connState = _conn.State;
+            ConnectionState connState = _conn.State;
             // Opens only a closed connection and closes it afterwards only in that case, so a
             // connection the caller had opened stays open.
-            if ((connState == ConnectionState.Closed))
+            if (connState == ConnectionState.Closed)
             {
                 _conn.Open();
             }
@@ -223,18 +219,18 @@ namespace ZALVATIA.Data.EPSSQL
                 case eDBTipoRisultato.DATASET:
                     try
                     {
-                        IDataReader dr2 = cmd.ExecuteReader();
-                        ds.Tables.Add().Load(dr2);
+                        IDataReader reader = cmd.ExecuteReader();
+                        ds.Tables.Add().Load(reader);
                         // Load moves the reader to the next result set and closes it after the
                         // last one, so this loop gives one table per result set.
-                        while (!dr2.IsClosed)
+                        while (!reader.IsClosed)
                         {
-                            ds.Tables.Add().Load(dr2);
+                            ds.Tables.Add().Load(reader);
                         }
-                        dr2.Close();
+                        reader.Close();
 
-                        dr2.Dispose();
-                        dr2 = null;
+                        reader.Dispose();
+                        reader = null;
                     }
                     catch (Exception ex)
                     {
@@ -250,7 +246,7 @@ namespace ZALVATIA.Data.EPSSQL
                     break;
             }
 
-            if ((connState == ConnectionState.Closed))
+            if (connState == ConnectionState.Closed)
             {
                 _conn.Close();
             }
