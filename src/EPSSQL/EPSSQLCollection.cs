@@ -44,9 +44,7 @@ namespace ZALVATIA.Data.EPSSQL
             _lDomain = new List<EPSSQLEntity>();
 
             _TypeOfEntity = TypeOfEntity;
-            EPSSQLEntity EPSSQLEntity;
-
-            EPSSQLEntity = (EPSSQLEntity)Activator.CreateInstance(_TypeOfEntity);
+            EPSSQLEntity EPSSQLEntity = (EPSSQLEntity)Activator.CreateInstance(_TypeOfEntity);
 
             _Mapper = EPSSQLEntity.Mapper;
 

@@ -78,7 +78,6 @@ namespace ZALVATIA.Data.EPSSQL
         {
             EPSSQLQuery q = this.getQuery(EPSSQLCollectionEntityType);
             EPSSQLCollection l = q.select(false, PageNumber, PageSize);
-            Int32 i=l.Count;
             return l;
         }
         /// <summary>
@@ -104,7 +103,6 @@ namespace ZALVATIA.Data.EPSSQL
             q.addWhere(ExpressionsList);
             q.addOrder(OrdersList);
             EPSSQLCollection l = q.select(DLogica, PageNumber, PageSize);
-            Int32 i = l.Count;
             return l;
         }
         #endregion

@@ -638,8 +638,7 @@ namespace ZALVATIA.Data.EPSSQL
             //Attribuzione della data nell'update
             Entity.DBDATEDEL = DateTime.Now;
             //crea la stored procedure del DELETE
-            IDbCommand cmdAction = null;
-            cmdAction = createDELETE(Entity);
+            IDbCommand cmdAction = createDELETE(Entity);
             if (cmdAction.Connection.State == ConnectionState.Open)
             {
                 cmdAction.Connection.Close();
