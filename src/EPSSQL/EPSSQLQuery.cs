@@ -538,15 +538,15 @@ namespace ZALVATIA.Data.EPSSQL
         private string createINSERT(EPSSQLEntity Entity)
         {
             //Crea lo stringBuilder per INSERT + FIELDS
-            StringBuilder strUpdateSet = new StringBuilder(string.Format("INSERT INTO {0} (", _DomEntity.Mapper.Table));
+            StringBuilder strInsert = new StringBuilder(string.Format("INSERT INTO {0} (", _DomEntity.Mapper.Table));
             //Crea lo stringBuilder per i parametri (DEBUGstring)
             StringBuilder strParams = new StringBuilder();
             //Azzera i parametri di InsertCommand
             _da.InsertCommand.Parameters.Clear();
             //Preparo il LOOP per INSERT + FIELDS VALUES + PARAM
             string separator = "";
-            string separatorInsert = "";
-            string separatorValues = "";
+            string strColumns = "";
+            string strValues = "";
 
             foreach (EPSSQLMapperField field in _DomEntity.Mapper.Fields)
             {
@@ -559,11 +559,11 @@ namespace ZALVATIA.Data.EPSSQL
                         case eDBTipo.SQL_SERVER2012:
                             // SQL_SERVER ha la possibilità di inserire campi come identity di una tabella. (Autoincremento in MySQL)
                             // Per cui non ho la necessità di utilizzare il campo nell'istruzione 
-                            separatorInsert += string.Format("{0}{1}", separator, field.Column);
+                            strColumns += string.Format("{0}{1}", separator, field.Column);
                             break;
                         case eDBTipo.MS_ACCESS:
                         case eDBTipo.SQLITE:
-                            separatorInsert += string.Format("{0}{1}", separator, field.Column);
+                            strColumns += string.Format("{0}{1}", separator, field.Column);
                             break;
                     }
                     //Preparo i parametri (DA INSERIRE in updatecommand.Parameters)
@@ -602,7 +602,7 @@ namespace ZALVATIA.Data.EPSSQL
                     _da.InsertCommand.Parameters.Add(ParamSQL);
 
                     //Preparo la singola operazione
-                    separatorValues += string.Format("{0}{1}", separator, ParamSQL.ParameterName);
+                    strValues += string.Format("{0}{1}", separator, ParamSQL.ParameterName);
 
                     //Preparo la debugstring
                     strParams.Append(string.Format("{0}{1} = {2}({3})", separator, ParamSQL.ParameterName, ParamSQL.Value, ParamSQL.DbType));
@@ -614,11 +614,11 @@ namespace ZALVATIA.Data.EPSSQL
                 }
             }
             //Concludo con il VALUES
-            strUpdateSet.Append(separatorInsert).Append(") VALUES (").Append(separatorValues).Append(")");
+            strInsert.Append(strColumns).Append(") VALUES (").Append(strValues).Append(")");
             //Richiamo la stringa
-            string SQLString = strUpdateSet.ToString();
+            string SQLString = strInsert.ToString();
             //Svuoto i parametri
-            strUpdateSet = null;
+            strInsert = null;
             strParams = null;
             return SQLString;
         }
