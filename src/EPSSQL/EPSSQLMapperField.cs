@@ -9,7 +9,7 @@ namespace ZALVATIA.Data.EPSSQL
     internal class EPSSQLMapperField
     {
         private EPSSQLMapper _Mapper;
-        private string _Name;
+        private string _Alias;
         private string _Column;
         private Type _Type;
         private int _Lung;
@@ -31,8 +31,8 @@ namespace ZALVATIA.Data.EPSSQL
 
         public string Alias
         {
-            get { return _Name; }
-            set { _Name = value; }
+            get { return _Alias; }
+            set { _Alias = value; }
         }
 
         public string Column
