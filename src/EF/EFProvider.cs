@@ -178,7 +178,7 @@ namespace ZALVATIA.Data.EF
         /// </summary>
         public IQueryable<T> ApplyOrdersQueryable(IQueryable<T> q, IList<string> orders)
         {
-            //0 Inizializzo l'oggetto string builder che farà da stringa di order by.
+            //Inizializzo l'oggetto string builder che farà da stringa di order by.
             StringBuilder queryString = new StringBuilder();
             if (orders != null && orders.Count > 0)
             {
@@ -204,7 +204,7 @@ namespace ZALVATIA.Data.EF
         }
         public static IEnumerable<T> ApplyOrdersGenericEnumerable(IEnumerable<T> q, IList<string> orders)
         {
-            //0 Inizializzo l'oggetto string builder che farà da stringa di order by.
+            //Inizializzo l'oggetto string builder che farà da stringa di order by.
             StringBuilder queryString = new StringBuilder();
             if (orders != null && orders.Count > 0)
             {
@@ -259,8 +259,8 @@ namespace ZALVATIA.Data.EF
         private bool save(T entity, bool savechanges)
         {
             //Recupero le chiavi del record
-            T entity2 = this.areKeysDefined(entity) ? this.load(this.getKeyValues(entity)) : null;
-            if (entity2 == null)
+            T storedEntity = this.areKeysDefined(entity) ? this.load(this.getKeyValues(entity)) : null;
+            if (storedEntity == null)
             {
                 Set.Add(entity);
                 //Se è una entit logica, valorizzo anche DBDATEINS e DBDATEUPD
@@ -272,15 +272,15 @@ namespace ZALVATIA.Data.EF
             }
             else
             {
-                IEFEntityLogical ll2 = entity as IEFEntityLogical;
-                if (ll2 != null)
+                IEFEntityLogical logicalEntity = entity as IEFEntityLogical;
+                if (logicalEntity != null)
                 {
                     // Logical fields are copied from the stored row so the caller's values do not
                     // overwrite them, and then the update date is refreshed.
-                    ll2.CopyLogicalProperties(entity2);
-                    (ll2).DBDATEUPD = DateTime.Now;
+                    logicalEntity.CopyLogicalProperties(storedEntity);
+                    logicalEntity.DBDATEUPD = DateTime.Now;
                 }
-                Ctx.Entry(entity2).State = EntityState.Detached;
+                Ctx.Entry(storedEntity).State = EntityState.Detached;
                 Set.Add(entity);
                 Ctx.Entry(entity).State = EntityState.Modified;
             }
@@ -339,23 +339,23 @@ namespace ZALVATIA.Data.EF
         private bool delete(T entity, bool savechanges)
         {
             bool esito=true;
-            T entity2 = default(T);
+            T storedEntity = default(T);
             if (entity != null && getKeyValues(entity) != null)
             {
-                entity2 = this.load(getKeyValues(entity));
+                storedEntity = this.load(getKeyValues(entity));
             }
-            if (entity2 != null)
+            if (storedEntity != null)
             {
-                IEFEntityLogical ll2 = entity2 as IEFEntityLogical;
-                if (ll2 != null)
+                IEFEntityLogical logicalEntity = storedEntity as IEFEntityLogical;
+                if (logicalEntity != null)
                 {
-                    ll2.DBDEL = true;
-                    ll2.DBDATEDEL = DateTime.Now;
-                    Ctx.Entry(entity2).State = EntityState.Modified;
+                    logicalEntity.DBDEL = true;
+                    logicalEntity.DBDATEDEL = DateTime.Now;
+                    Ctx.Entry(storedEntity).State = EntityState.Modified;
                 }
                 else
                 {
-                    Ctx.Entry(entity2).State = EntityState.Deleted;
+                    Ctx.Entry(storedEntity).State = EntityState.Deleted;
                 }
             }
             if (savechanges)
