@@ -26,7 +26,7 @@ namespace ZALVATIA.Data.EPSSQL
         }
         internal string getSQL()
         {
-            return getSQL((EPSSQLMapper)null);
+            return getSQL(null);
         }
     }
 }
